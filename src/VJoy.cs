@@ -209,9 +209,9 @@ namespace vJoyWrapper
             {
                 CloseFileHandle();
             }
-            // A nonzero last error throws even when bSuccess is true. Closing the handle first
+            // The last error tells why only when the call failed. Closing the handle first
             // makes the next update reopen the device.
-            if (LastErrNum != 0)
+            if (!bSuccess && LastErrNum != 0)
             {
                 CloseFileHandle();
                 throw new System.ComponentModel.Win32Exception(LastErrNum);

@@ -3,7 +3,8 @@
  * device behind them, which can't be had off Windows. Mono reaches it through
  * vJoyWrapper.dll.config. The device is the file named by JOYSTICK_DEVICE: it is there only
  * while that file exists, and each update writes the state at its start. Under Mono the last
- * error of a SetLastError call is errno, so errno carries the Win32 error codes.
+ * error of a SetLastError call is errno, so errno carries the Win32 error codes. Like the real
+ * call, a successful DeviceIoControl leaves the last error as it was.
  */
 #include <errno.h>
 #include <fcntl.h>
@@ -76,6 +77,5 @@ int DeviceIoControl(intptr_t device, uint32_t code, const void *in, uint32_t in_
         return 0;
     }
     *bytes_returned = 0;
-    errno = 0;
     return 1;
 }

@@ -122,6 +122,18 @@ namespace vJoyWrapper.Tests
                 joystick.UpdateJoystick();
 
                 Assert.Equal(State(ButtonsOffset, 2), File.ReadAllBytes(_devicePath));
+
+                // Another VJoy's failed open leaves a last error that a good update must ignore.
+                Environment.SetEnvironmentVariable("JOYSTICK_DEVICE", _devicePath + ".absent");
+                using (var absent = new VJoy())
+                {
+                    Assert.False(absent.IsDeviceAccessible());
+                }
+                Environment.SetEnvironmentVariable("JOYSTICK_DEVICE", _devicePath);
+                joystick.SetButton(2, true);
+                joystick.UpdateJoystick();
+
+                Assert.Equal(State(ButtonsOffset, 6), File.ReadAllBytes(_devicePath));
             }
         }
 
