@@ -111,36 +111,34 @@ namespace vJoyWrapper
             {
                 throw new ArgumentOutOfRangeException("Value out of range.");
             }
-            uint @value1 = value;
-            var buttonNum = axis;
 
             // The enum numbers are not the struct field order. The switch does the mapping, so
             // renumbering the enum changes what SetAxis(int) sets.
-            switch (buttonNum)
+            switch (axis)
             {
                 case JoystickAxis.AxisX:
-                    _joyState.AxisX = @value1;
+                    _joyState.AxisX = value;
                     break;
                 case JoystickAxis.AxisXRot:
-                    _joyState.AxisXRot = @value1;
+                    _joyState.AxisXRot = value;
                     break;
                 case JoystickAxis.AxisY:
-                    _joyState.AxisY = @value1;
+                    _joyState.AxisY = value;
                     break;
                 case JoystickAxis.AxisYRot:
-                    _joyState.AxisYRot = @value1;
+                    _joyState.AxisYRot = value;
                     break;
                 case JoystickAxis.AxisZ:
-                    _joyState.AxisZ = @value1;
+                    _joyState.AxisZ = value;
                     break;
                 case JoystickAxis.AxisZRot:
-                    _joyState.AxisZRot = @value1;
+                    _joyState.AxisZRot = value;
                     break;
                 case JoystickAxis.Slider:
-                    _joyState.Slider = @value1;
+                    _joyState.Slider = value;
                     break;
                 case JoystickAxis.Dial:
-                    _joyState.Dial = @value1;
+                    _joyState.Dial = value;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("Unknown joystick axis");
