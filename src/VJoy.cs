@@ -162,11 +162,11 @@ namespace vJoyWrapper
             {
                 // Each button is one bit: button 3 sets mask 1 << 3 = 0x8 and leaves the other
                 // bits as they are.
-                _joyState.Buttons |= (((uint)1) << buttonNum);
+                _joyState.Buttons |= 1u << buttonNum;
             }
             else
             {
-                _joyState.Buttons &= ~(((uint)1) << buttonNum);
+                _joyState.Buttons &= ~(1u << buttonNum);
             }
         }
 
@@ -242,7 +242,7 @@ namespace vJoyWrapper
                                         NativeMethods.EFileShare.Write,
                                         IntPtr.Zero,
                                         NativeMethods.ECreationDisposition.OpenExisting,
-                                        (NativeMethods.EFileAttributes)0,
+                                        0,
                                         new SafeFileHandle(IntPtr.Zero, true));
             return _hFileHandle;
         }
