@@ -189,7 +189,7 @@ namespace vJoyWrapper
         {
             GetFileHandle();
             uint dwBytesReturned = 0;
-            System.Threading.NativeOverlapped NO = new System.Threading.NativeOverlapped();
+            System.Threading.NativeOverlapped overlapped = new System.Threading.NativeOverlapped();
 
             uint Code = 2320;
             bool bSuccess = NativeMethods.DeviceIoControl(_hFileHandle,
@@ -199,7 +199,7 @@ namespace vJoyWrapper
                                                           new byte[0],
                                                           0,
                                                           ref dwBytesReturned,
-                                                          ref NO);
+                                                          ref overlapped);
 
             // Read the error right after the native call, before other calls can overwrite it.
             int LastErrNum = Marshal.GetLastWin32Error();
